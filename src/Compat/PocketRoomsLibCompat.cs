@@ -1,3 +1,4 @@
+using MelM.PocketLib;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

@@ -57,7 +57,7 @@ internal class ItemAssignment
     public float chemicalFuel = -1f;
     public float sprayPaintTank = -1f;
     // Set for records that carry values only and no pose.
-    internal bool ValuesOnly;
+    internal bool valuesOnly;
     /// <summary>
     /// Builds a placement record. parentNetworkId is set only when the furniture has a parent
     /// object, otherwise it stays 0.
@@ -84,7 +84,7 @@ internal class ItemAssignment
         this.batteryCharge = batteryCharge;
         this.chemicalFuel = chemicalFuel;
         this.sprayPaintTank = sprayPaintTank;
-        ValuesOnly = true;
+        valuesOnly = true;
     }
 }
 
@@ -100,15 +100,15 @@ internal class ItemAssignmentList
     public List<ItemAssignment> items = new List<ItemAssignment>();
     public List<ItemAssignment> variants = new List<ItemAssignment>();
     /// <summary>
-    /// These counters and ColliderCounts are internal and not public fields, so they are not
+    /// These counters and colliderCounts are internal and not public fields, so they are not
     /// written into the save file.
     /// </summary>
-    internal int PlacedCount;
-    internal int MeshVariantCount;
-    internal int MaterialVariantCount;
-    internal int BatteryCount;
-    internal int ChemicalCount;
-    internal int SprayPaintCount;
-    internal int ReturnedToShipCount;
-    internal Dictionary<string, int> ColliderCounts = new Dictionary<string, int>();
+    internal int placedCount;
+    internal int meshVariantCount;
+    internal int materialVariantCount;
+    internal int batteryCount;
+    internal int chemicalCount;
+    internal int sprayPaintCount;
+    internal int returnedToShipCount;
+    internal Dictionary<string, int> colliderCounts = new Dictionary<string, int>();
 }

@@ -460,6 +460,15 @@ internal static class ShipItemSaving
         Dictionary<GrabbableObject, Animator[]> animators = pending.Keys
             .Where(item => item != null)
             .ToDictionary(item => item, item => item.GetComponentsInChildren<Animator>());
+        // A snapshot of each animated item's transform. Any later change, including a parent
+        // change, means something else moved the item, so it is left alone.
+        Dictionary<GrabbableObject, (Transform parent, Vector3 position, Quaternion rotation, Vector3 localPosition, Quaternion localRotation)> itemPositions = animators
+            .Where(entry => entry.Value.Length > 0)
+            .ToDictionary(entry => entry.Key, entry =>
+            {
+                Transform transform = entry.Key.transform;
+                return (transform.parent, transform.position, transform.rotation, transform.localPosition, transform.localRotation);
+            });
         Dictionary<GrabbableObject, float> animationFinishedAt = new();
         HashSet<GrabbableObject> processed = new();
         float summaryAt = Time.realtimeSinceStartup + 10f;
@@ -488,6 +497,39 @@ internal static class ShipItemSaving
                         processed.Add(item);
                         Forget(item);
                         Log.Debug($"Skipped saved position for animated item {item.itemProperties.itemName} because it was picked up before restoration");
+                        continue;
+                    }
+                    var expected = itemPositions[item];
+                    Transform current = item.transform;
+                    if (current.parent != expected.parent || current.position != expected.position
+                        || current.rotation != expected.rotation || current.localPosition != expected.localPosition
+                        || current.localRotation != expected.localRotation)
+                    {
+                        processed.Add(item);
+                        Forget(item);
+                        string expectedParentName = expected.parent == null ? "none" : $"{expected.parent.name} ({expected.parent.GetInstanceID()})";
+                        string currentParentName = current.parent == null ? "none" : $"{current.parent.name} ({current.parent.GetInstanceID()})";
+                        Log.Debug($"Skipped saved position for animated item {item.itemProperties.itemName} because it moved before restoration");
+                        if (current.parent != expected.parent)
+                        {
+                            Log.Debug($"Animated item {item.itemProperties.itemName} parent changed from {expectedParentName} to {currentParentName}");
+                        }
+                        if (current.position != expected.position)
+                        {
+                            Log.Debug($"Animated item {item.itemProperties.itemName} world position changed from {expected.position.ToString("F6")} to {current.position.ToString("F6")}");
+                        }
+                        if (current.rotation != expected.rotation)
+                        {
+                            Log.Debug($"Animated item {item.itemProperties.itemName} world rotation changed from {expected.rotation.ToString("F6")} to {current.rotation.ToString("F6")}");
+                        }
+                        if (current.localPosition != expected.localPosition)
+                        {
+                            Log.Debug($"Animated item {item.itemProperties.itemName} local position changed from {expected.localPosition.ToString("F6")} to {current.localPosition.ToString("F6")}");
+                        }
+                        if (current.localRotation != expected.localRotation)
+                        {
+                            Log.Debug($"Animated item {item.itemProperties.itemName} local rotation changed from {expected.localRotation.ToString("F6")} to {current.localRotation.ToString("F6")}");
+                        }
                         continue;
                     }
                     if (!animationFinishedAt.TryGetValue(item, out float finishedAt))
@@ -629,6 +671,10 @@ internal static class ShipItemSaving
                     PlaceableObjectsSurfaceRegistry.BasedItems.Add(item);
                 }
                 restored.items.Add(restoredItem);
+                if (itemAnimators.Length > 0)
+                {
+                    Log.Debug($"Restored animated item {item.itemProperties.itemName} position");
+                }
             }
 
             if (waiting)
