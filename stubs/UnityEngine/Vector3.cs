@@ -103,7 +103,7 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable {
             }
             static float degrees(float radians) {
                 float value = radians / DegreesToRadians % 360f;
-                return value < 0f ? value + 360f : value;
+                return value < 0f ? value + 360f : value + 0f;
             }
             return new Vector3(degrees(angleX), degrees(angleY), degrees(angleZ));
         }
