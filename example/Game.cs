@@ -27,7 +27,7 @@ public sealed class Game {
     public const string V55CruiserGuid = "scandal.v55cruiser";
     private static readonly string[] RequiredGuids = ["com.github.teamxiaolan.dawnlib", "com.github.teamxiaolan.dawnlib.dusk", "LordaVex.Lib"];
     /// <summary>What a client running the plug-in sends the host to ask for the item state.</summary>
-    private static readonly NamespacedKey RequestKey = NamespacedKey.From("baseditemsaving", "item_assignments_request");
+    public static readonly NamespacedKey RequestKey = NamespacedKey.From("baseditemsaving", "item_assignments_request");
     private readonly List<(string Name, Vector3 Position, GrabbableObject Item)> loaded = new();
     private readonly bool selfSortingStorage;
     private readonly bool pocketRooms;
@@ -129,7 +129,7 @@ public sealed class Game {
     /// <summary>
     /// Plays the client that the host answered: the round is cleared, the client spawns the same
     /// items with the host's ids where the game loaded them, and gets the host's answer after the
-    /// unlockables sync.
+    /// unlockables sync. Its requests wait in the outbox, which the host has already answered.
     /// </summary>
     public void PlayClient(HatMessage answer) {
         RoundEvents.OnLocalDisconnect?.Invoke(Ship.Round);
@@ -142,7 +142,6 @@ public sealed class Game {
         ReloadCupboard();
         RoundEvents.OnRoundStart?.Invoke(Ship.Round);
         RoundEvents.OnShipUnlockablesSynced?.Invoke(Ship.Round);
-        HatNet.Outbox.Clear();
         if (answer != null) {
             HatNet.Deliver(answer, NetworkManager.ServerClientId);
         }

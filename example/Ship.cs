@@ -117,7 +117,7 @@ public sealed class Ship {
         bag.PutObjectInBagLocalClient(Spawn("Key", bag.transform.position, Quaternion.identity));
         Transform cabinet = Cabinet.transform;
         Spawn("Toy cube", cabinet.TransformPoint(new Vector3(0.2f, 1.05f, -0.1f)), cabinet.rotation * Quaternion.Euler(0f, 30f, 0f), cabinet);
-        Transform cruiser = Cruiser.physicsRegion.physicsTransform;
+        Transform cruiser = Cruiser.transform;
         Spawn("Whoopie cushion", cruiser.TransformPoint(new Vector3(0.5f, 0.3f, 1f)), cruiser.rotation * Quaternion.Euler(0f, 45f, 0f), cruiser);
         Spawn(AnimatedItem, new Vector3(0f, 0.1f, -3f), Quaternion.Euler(0f, 90f, 0f));
         if (Cupboard != null) {
