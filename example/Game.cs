@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Dawn;
@@ -52,7 +53,12 @@ public sealed class Game {
     public static Game Start(string folder, params string[] guids) {
         Frames.StopAll();
         NetworkManager.Singleton?.Shutdown();
-        new Harmony("BasedItemSaving.Example").UnpatchAll();
+        // By owner, not by patch method: each load of the plug-in is a copy with the same module id,
+        // which Harmony cannot tell apart when it looks patch methods up again.
+        var harmony = new Harmony("BasedItemSaving.Example");
+        foreach (MethodBase original in Harmony.GetAllPatchedMethods().ToList()) {
+            harmony.Unpatch(original, HarmonyPatchType.All, "*");
+        }
         DawnItemSaveEvents.OnCollectExtraSaveData = null;
         DawnItemSaveEvents.OnLoadExtraSaveData = null;
         RoundEvents.OnRoundStart = RoundEvents.OnShipItemsLoaded = RoundEvents.OnShipUnlockablesSynced = null;

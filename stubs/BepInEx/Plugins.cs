@@ -12,15 +12,9 @@ using UnityEngine;
 namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute {
-        public BepInPlugin(string GUID, string Name, string Version) {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
 
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -30,13 +24,8 @@ namespace BepInEx {
             SoftDependency = 2,
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        /// <summary>The stand-in loader loads one plug-in assembly as told and does not order by dependencies.</summary>
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths {

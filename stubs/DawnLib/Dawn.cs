@@ -53,9 +53,9 @@ public sealed class NamespacedKey<T> : NamespacedKey {
 }
 
 public sealed class DawnItemInfo {
-    internal DawnItemInfo(NamespacedKey key) => TypedKey = key.AsTyped<DawnItemInfo>();
+    internal DawnItemInfo(NamespacedKey key) => Key = key;
 
-    public NamespacedKey<DawnItemInfo> TypedKey { get; }
+    internal NamespacedKey Key { get; }
 }
 
 public sealed class DawnUnlockableItemInfo {

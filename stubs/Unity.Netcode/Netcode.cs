@@ -105,8 +105,6 @@ public class NetworkBehaviour : MonoBehaviour {
 
     public bool IsServer => NetworkManager.Singleton.IsServer;
 
-    public bool IsHost => NetworkManager.Singleton.IsHost;
-
     public virtual void OnNetworkSpawn() { }
 
     public virtual void OnNetworkDespawn() { }

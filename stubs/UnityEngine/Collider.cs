@@ -22,12 +22,12 @@ public struct Bounds {
         point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
 }
 
-public class Collider : Component {
+public abstract class Collider : Component {
     public bool enabled { get; set; } = true;
 
-    public virtual Bounds bounds => new(transform.position, Vector3.zero);
+    public abstract Bounds bounds { get; }
 
-    public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
+    public abstract Vector3 ClosestPoint(Vector3 position);
 }
 
 public class BoxCollider : Collider {

@@ -82,8 +82,6 @@ public sealed class WaitForSecondsRealtime {
 public static class Time {
     public static float time { get; internal set; }
 
-    public static float deltaTime => Frames.DeltaTime;
-
     public static float realtimeSinceStartup { get; internal set; }
 }
 

@@ -45,8 +45,6 @@ public class Object {
     public override bool Equals(object? other) => other is Object obj ? this == obj : other is null && IsNull(this);
 
     public override int GetHashCode() => instanceId;
-
-    public override string ToString() => name;
 }
 
 public sealed class GameObject : Object {

@@ -32,10 +32,7 @@ public sealed class Transform : Component {
         set => localRotation = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
     }
 
-    public Vector3 eulerAngles {
-        get => rotation.eulerAngles;
-        set => rotation = Quaternion.Euler(value);
-    }
+    public Vector3 eulerAngles => rotation.eulerAngles;
 
     public Vector3 localEulerAngles {
         get => localRotation.eulerAngles;
