@@ -10,11 +10,13 @@ namespace BasedItemSaving.Tests;
 public class CompatTests : GameTest {
     [Fact]
     public void A_surface_registered_without_automatic_saving_keeps_its_items_unsaved_and_unrestored() {
+        WriteSetting("Verbose Logging", "true");
         SaveNewGame(game => {
             Api(game, "Register", "other.mod", false);
             Api(game, "Register", "other.mod", true);
         });
         Assert.Null(SavedData("Toy cube")["baseditemsaving:exact_pose"]);
+        Assert.Contains("Skipped position saving for Toy cube because other.mod disabled automatic saving for its surface through the API", Log);
 
         SaveNewGame(game => Api(game, "Register", "other.mod", true));
         Assert.NotNull(SavedData("Toy cube")["baseditemsaving:exact_pose"]);
@@ -29,6 +31,7 @@ public class CompatTests : GameTest {
 
     [Fact]
     public void Ignored_items_keep_no_pose_until_allowed_and_placed_items_count_as_ignored() {
+        WriteSetting("Verbose Logging", "true");
         Game game = Start();
         game.NewGame();
         GrabbableObject axle = Item(game, "Large axle");
@@ -36,6 +39,7 @@ public class CompatTests : GameTest {
         Api(game, "Ignore", axle);
         game.Save();
         Assert.Null(SavedData("Large axle")["baseditemsaving:exact_pose"]);
+        Assert.Contains("Skipped position saving for Large axle because it was ignored through the API", Log);
         Assert.True((bool)Api(game, "IsIgnored", axle));
 
         Api(game, "Allow", axle);
