@@ -29,7 +29,7 @@ public sealed class Game {
     private static readonly string[] RequiredGuids = ["com.github.teamxiaolan.dawnlib", "com.github.teamxiaolan.dawnlib.dusk", "LordaVex.Lib"];
     /// <summary>What a client running the plug-in sends the host to ask for the item state.</summary>
     public static readonly NamespacedKey RequestKey = NamespacedKey.From("baseditemsaving", "item_assignments_request");
-    private readonly List<(string Name, Vector3 Position, GrabbableObject Item)> loaded = new();
+    private readonly List<(Vector3 Position, GrabbableObject Item)> loaded = new();
     private readonly bool selfSortingStorage;
     private readonly bool pocketRooms;
     private NetworkManager network;
@@ -108,9 +108,10 @@ public sealed class Game {
         StartNetwork(host: true);
         foreach (JToken entry in JArray.Parse(File.ReadAllText(SavePath))) {
             string name = entry["name"]!.Value<string>()!;
-            var position = new Vector3(entry["position"]![0]!.Value<float>(), entry["position"]![1]!.Value<float>(), entry["position"]![2]!.Value<float>());
+            JToken saved = entry["position"]!;
+            var position = new Vector3(saved[0]!.Value<float>(), saved[1]!.Value<float>(), saved[2]!.Value<float>());
             GrabbableObject item = Ship.Spawn(name, position, Ship.RestingRotation(name));
-            loaded.Add((name, position, item));
+            loaded.Add((position, item));
             DawnItemSaveEvents.OnLoadExtraSaveData?.Invoke(item, (JObject)entry["data"]!);
         }
         ReloadCupboard();
@@ -139,7 +140,8 @@ public sealed class Game {
     /// </summary>
     public void PlayClient(HatMessage answer) {
         RoundEvents.OnLocalDisconnect?.Invoke(Ship.Round);
-        var hostItems = loaded.Where(entry => entry.Item != null).Select(entry => (entry.Name, entry.Position, entry.Item.NetworkObjectId)).ToList();
+        var hostItems = loaded.Where(entry => entry.Item != null)
+            .Select(entry => (entry.Item.itemProperties.itemName, entry.Position, entry.Item.NetworkObjectId)).ToList();
         network.Shutdown();
         StartNetwork(host: false);
         foreach ((string name, Vector3 position, ulong networkObjectId) in hostItems) {

@@ -26,9 +26,6 @@ public class Object {
         if (obj is GameObject gameObject) {
             gameObject.DestroyHierarchy();
         }
-        else if (obj is Component component) {
-            component.destroyed = true;
-        }
         else if (obj is not null) {
             obj.destroyed = true;
         }
