@@ -30,6 +30,7 @@ public sealed class Game {
     /// <summary>What a client running the plug-in sends the host to ask for the item state.</summary>
     public static readonly NamespacedKey RequestKey = NamespacedKey.From("baseditemsaving", "item_assignments_request");
     private readonly List<(Vector3 Position, GrabbableObject Item)> loaded = new();
+    private readonly Dictionary<GrabbableObject, JObject> loadedData = new();
     private readonly bool selfSortingStorage;
     private readonly bool pocketRooms;
     private NetworkManager network;
@@ -85,11 +86,14 @@ public sealed class Game {
         RoundEvents.OnRoundStart?.Invoke(Ship.Round);
     }
 
-    /// <summary>Writes each ship item's name, the position the game saves and its extra data.</summary>
+    /// <summary>
+    /// Writes each ship item's name, the position the game saves and its extra data. A loaded item
+    /// hands on the extra data it was loaded with, as the game keeps it.
+    /// </summary>
     public void Save() {
         var saved = new JArray();
         foreach (GrabbableObject item in ItemSaveDataHandler.AllShipItems) {
-            var extraData = new JObject();
+            JObject extraData = loadedData.GetValueOrDefault(item) ?? new JObject();
             DawnItemSaveEvents.OnCollectExtraSaveData?.Invoke(item, extraData);
             Vector3 position = item.transform.position;
             saved.Add(new JObject { ["name"] = item.itemProperties.itemName, ["position"] = new JArray(position.x, position.y, position.z), ["data"] = extraData });
@@ -112,7 +116,8 @@ public sealed class Game {
             var position = new Vector3(saved[0]!.Value<float>(), saved[1]!.Value<float>(), saved[2]!.Value<float>());
             GrabbableObject item = Ship.Spawn(name, position, Ship.RestingRotation(name));
             loaded.Add((position, item));
-            DawnItemSaveEvents.OnLoadExtraSaveData?.Invoke(item, (JObject)entry["data"]!);
+            loadedData[item] = (JObject)entry["data"]!;
+            DawnItemSaveEvents.OnLoadExtraSaveData?.Invoke(item, loadedData[item]);
         }
         ReloadCupboard();
         RoundEvents.OnRoundStart?.Invoke(Ship.Round);

@@ -77,5 +77,11 @@ public class SaveTests : GameTest {
         Assert.Equal(0.3f, (float)SavedData("TZP-Inhalant")["baseditemsaving:chemical_fuel"]);
         Assert.True(new[] { "Spray paint", "Large axle", "TZP-Inhalant", "Toy cube" }.All(name => Pose(name) == null));
         Assert.NotNull(SavedData("Toy cube")["baseditemsaving:item_id"]);
+
+        SaveNewGame();
+        Game loaded = LoadSavedGame();
+        Item(loaded, "TZP-Inhalant").itemUsedUp = true;
+        loaded.Save();
+        Assert.Null(Pose("TZP-Inhalant"));
     }
 }

@@ -72,6 +72,11 @@ internal static class ShipItemSaving
             {
                 extraData[RemoveOnLoadKey.ToString()] = "used up";
             }
+            // Drop any pose or variant that an earlier save left in the data, so a kept spent can
+            // loads where the game itself puts it.
+            extraData.Remove(PoseKey.ToString());
+            extraData.Remove(MeshVariantKey.ToString());
+            extraData.Remove(MaterialVariantKey.ToString());
             Forget(item);
             // A kept spent can has no pose, so the host records only its fuel level. Clients then
             // still receive that level.
