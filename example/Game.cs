@@ -29,8 +29,7 @@ public sealed class Game {
     private static readonly string[] RequiredGuids = ["com.github.teamxiaolan.dawnlib", "com.github.teamxiaolan.dawnlib.dusk", "LordaVex.Lib"];
     /// <summary>What a client running the plug-in sends the host to ask for the item state.</summary>
     public static readonly NamespacedKey RequestKey = NamespacedKey.From("baseditemsaving", "item_assignments_request");
-    private readonly List<(Vector3 Position, GrabbableObject Item)> loaded = new();
-    private readonly Dictionary<GrabbableObject, JObject> loadedData = new();
+    private readonly List<(Vector3 Position, GrabbableObject Item, JObject Data)> loaded = new();
     private readonly bool selfSortingStorage;
     private readonly bool pocketRooms;
     private NetworkManager network;
@@ -93,7 +92,7 @@ public sealed class Game {
     public void Save() {
         var saved = new JArray();
         foreach (GrabbableObject item in ItemSaveDataHandler.AllShipItems) {
-            JObject extraData = loadedData.GetValueOrDefault(item) ?? new JObject();
+            JObject extraData = loaded.FirstOrDefault(entry => entry.Item == item).Data ?? new JObject();
             DawnItemSaveEvents.OnCollectExtraSaveData?.Invoke(item, extraData);
             Vector3 position = item.transform.position;
             saved.Add(new JObject { ["name"] = item.itemProperties.itemName, ["position"] = new JArray(position.x, position.y, position.z), ["data"] = extraData });
@@ -115,9 +114,9 @@ public sealed class Game {
             JToken saved = entry["position"]!;
             var position = new Vector3(saved[0]!.Value<float>(), saved[1]!.Value<float>(), saved[2]!.Value<float>());
             GrabbableObject item = Ship.Spawn(name, position, Ship.RestingRotation(name));
-            loaded.Add((position, item));
-            loadedData[item] = (JObject)entry["data"]!;
-            DawnItemSaveEvents.OnLoadExtraSaveData?.Invoke(item, loadedData[item]);
+            var extraData = (JObject)entry["data"]!;
+            loaded.Add((position, item, extraData));
+            DawnItemSaveEvents.OnLoadExtraSaveData?.Invoke(item, extraData);
         }
         ReloadCupboard();
         RoundEvents.OnRoundStart?.Invoke(Ship.Round);
