@@ -29,7 +29,7 @@ internal static class Utility {
 
         foreach (Collider collider in ItemSaveDataHandler.ValidItemSpawningColliders) {
             // Destroyed, disabled or inactive colliders are skipped.
-            if (collider != null && (UnityEngine.Object)collider != null && collider.enabled &&
+            if (collider != null && collider.enabled &&
                 collider.gameObject != null && collider.gameObject.activeInHierarchy &&
                 collider.bounds.Contains(position)) {
                 return collider;

@@ -28,10 +28,10 @@ public readonly struct PlaceableObjectsSurfaceRegistrationAPI
 public static class PlaceableObjectsSurfaceRegistry
 {
     private static readonly List<PlaceableObjectsSurfaceRegistrationAPI> registrations = new List<PlaceableObjectsSurfaceRegistrationAPI>();
-    internal static readonly System.Collections.Generic.HashSet<GrabbableObject> IgnoredItems =
-        new System.Collections.Generic.HashSet<GrabbableObject>();
-    internal static readonly System.Collections.Generic.HashSet<GrabbableObject> BasedItems =
-        new System.Collections.Generic.HashSet<GrabbableObject>();
+    internal static readonly HashSet<GrabbableObject> IgnoredItems =
+        new HashSet<GrabbableObject>();
+    internal static readonly HashSet<GrabbableObject> BasedItems =
+        new HashSet<GrabbableObject>();
 
     /// <summary>
     /// A repeated owner and type pair is ignored, so the first allowAutomaticSaving value wins.

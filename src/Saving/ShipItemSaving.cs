@@ -600,7 +600,7 @@ internal static class ShipItemSaving
                         // set. Otherwise the item falls back to its ship pose.
                         if (cruiser != null
                             && cruiser.IsSpawned && ConfigManager.SaveCruiserItems.Value
-                            && (cruiser.vehicleID != 0 || (!Plugin.HasV55Cruiser)))
+                            && (cruiser.vehicleID != 0 || !Plugin.HasV55Cruiser))
                         {
                             if (Utility.PlaceFurniturePose(item, cruiser.transform, pose, restored))
                             {
@@ -818,13 +818,13 @@ internal static class ShipItemSaving
 
         // A held item is saved where it would land if dropped, not in the player's hand.
         bool isHeld = item.heldByPlayerOnServer || item.playerHeldBy != null
-            || (item?.isHeld == true && item.isHeldByEnemy is false);
+            || (item.isHeld && !item.isHeldByEnemy);
         item.transform.GetPositionAndRotation(out Vector3 position, out Quaternion rotation);
         if (isHeld)
         {
             cruiser = StartOfRound.Instance.attachedVehicle;
             if (cruiser != null && cruiser.IsSpawned && ConfigManager.SaveCruiserItems.Value
-                && (cruiser.vehicleID != 0 || (!Plugin.HasV55Cruiser))
+                && (cruiser.vehicleID != 0 || !Plugin.HasV55Cruiser)
                 && item.GetPhysicsRegionOfDroppedObject(
                     item.playerHeldBy,
                     out Vector3 localPosition,
@@ -1138,7 +1138,7 @@ internal static class ShipItemSaving
                 unplaced[assignment] = assignment.pose.parentKind == ItemParentKind.Cruiser
                     ? "its cruiser could not be resolved"
                     : "its furniture could not be resolved";
-                round.WhenReady(assignment.parentNetworkId, (Unity.Netcode.NetworkObject root) =>
+                round.WhenReady(assignment.parentNetworkId, (NetworkObject root) =>
                 {
                     // A cruiser pose is local to the cruiser root. A furniture pose is local to a
                     // child found by its saved path.
