@@ -419,7 +419,7 @@ internal static class ShipItemSaving
     {
         // Wait half a second, then until SelfSortingStorage finishes reloading, so ownership
         // checks below see its final state.
-        yield return waitForSeconds05;
+        yield return restoreDelay;
         while (Plugin.HasSelfSortingStorage && SelfSortingStorageCompat.Reloading)
         {
             yield return null;
@@ -1188,7 +1188,7 @@ internal static class ShipItemSaving
     private static IEnumerator ClientPlacementSummary(StartOfRound round,
         ItemAssignmentList assignments, Dictionary<ItemAssignment, string> unplaced)
     {
-        yield return waitForSecondsRealtime1625;
+        yield return clientSummaryDelay;
         if (round == null || !round.IsSpawned)
         {
             yield break;
@@ -1289,8 +1289,8 @@ internal static class ShipItemSaving
 
     #region Item data
 
-    private static readonly WaitForSecondsRealtime waitForSecondsRealtime1625 = new(16.25f);
-    private static readonly WaitForSeconds waitForSeconds05 = new(0.5f);
+    private static readonly WaitForSecondsRealtime clientSummaryDelay = new(16.25f);
+    private static readonly WaitForSeconds restoreDelay = new(0.5f);
     internal static readonly NamespacedKey PoseKey = NamespacedKey.From("baseditemsaving", "exact_pose");
     private static readonly NamespacedKey ItemIdKey = NamespacedKey.From("baseditemsaving", "item_id");
     internal static readonly NamespacedKey MeshVariantKey = NamespacedKey.From("baseditemsaving", "mesh_variant");
