@@ -442,16 +442,16 @@ internal static class ShipItemSaving
                 }
                 Forget(item);
                 pendingItemValues.Remove(item);
-                if (values.Item1 >= 0 || values.Item2 >= 0
-                    || values.Item3 >= 0f || values.Item4 >= 0f || values.Item5 >= 0f)
+                if (values.meshVariant >= 0 || values.materialVariant >= 0
+                    || values.batteryCharge >= 0f || values.chemicalFuel >= 0f || values.sprayPaintTank >= 0f)
                 {
                     var assignment = new ItemAssignment(
                         item,
-                        values.Item1,
-                        values.Item2,
-                        values.Item3,
-                        values.Item4,
-                        values.Item5);
+                        values.meshVariant,
+                        values.materialVariant,
+                        values.batteryCharge,
+                        values.chemicalFuel,
+                        values.sprayPaintTank);
                     RestoreItemValues(item, assignment, restored);
                     hostItems[item.NetworkObjectId] = assignment;
                     restored.variants.Add(assignment);
@@ -661,11 +661,11 @@ internal static class ShipItemSaving
                 // pass does not apply them twice.
                 if (pendingItemValues.TryGetValue(item, out var values))
                 {
-                    restoredItem.meshVariant = values.Item1;
-                    restoredItem.materialVariant = values.Item2;
-                    restoredItem.batteryCharge = values.Item3;
-                    restoredItem.chemicalFuel = values.Item4;
-                    restoredItem.sprayPaintTank = values.Item5;
+                    restoredItem.meshVariant = values.meshVariant;
+                    restoredItem.materialVariant = values.materialVariant;
+                    restoredItem.batteryCharge = values.batteryCharge;
+                    restoredItem.chemicalFuel = values.chemicalFuel;
+                    restoredItem.sprayPaintTank = values.sprayPaintTank;
                     pendingItemValues.Remove(item);
                 }
                 RestoreItemValues(item, restoredItem, restored);
@@ -744,16 +744,16 @@ internal static class ShipItemSaving
             {
                 continue;
             }
-            if (values.Item1 >= 0 || values.Item2 >= 0
-                || values.Item3 >= 0f || values.Item4 >= 0f || values.Item5 >= 0f)
+            if (values.meshVariant >= 0 || values.materialVariant >= 0
+                || values.batteryCharge >= 0f || values.chemicalFuel >= 0f || values.sprayPaintTank >= 0f)
             {
                 var assignment = new ItemAssignment(
                     item,
-                    values.Item1,
-                    values.Item2,
-                    values.Item3,
-                    values.Item4,
-                    values.Item5);
+                    values.meshVariant,
+                    values.materialVariant,
+                    values.batteryCharge,
+                    values.chemicalFuel,
+                    values.sprayPaintTank);
                 RestoreItemValues(item, assignment, restored);
                 hostItems[item.NetworkObjectId] = assignment;
                 restored.variants.Add(assignment);
@@ -1306,9 +1306,9 @@ internal static class ShipItemSaving
     /// </summary>
     private static readonly Dictionary<GrabbableObject, SavedItemPose> pending = new();
     /// <summary>
-    /// Mesh, material, battery, TZP and spray values, in that order, with -1 for none.
+    /// Saved variants and amounts waiting for RestoreHost, with -1 for none.
     /// </summary>
-    private static readonly Dictionary<GrabbableObject, (int, int, float, float, float)> pendingItemValues = new();
+    private static readonly Dictionary<GrabbableObject, (int meshVariant, int materialVariant, float batteryCharge, float chemicalFuel, float sprayPaintTank)> pendingItemValues = new();
     /// <summary>
     /// Keyed by the network id saved with the item, not the current one.
     /// </summary>
